@@ -1,6 +1,7 @@
 // Stand-in for the Service Control Manager (System.ServiceProcess), over %windir%/system32/services.xml.
 using System;
 using System.Linq;
+using System.Xml.Linq;
 using LanvoTro.Cleaner.Stubs;
 
 namespace System.ServiceProcess
@@ -60,7 +61,7 @@ namespace System.ServiceProcess
         {
         }
 
-        private Xml.Linq.XElement Find(Xml.Linq.XDocument services)
+        private XElement Find(XDocument services)
         {
             return Host.Service(services, ServiceName) ?? throw new InvalidOperationException($"Service {ServiceName} was not found on computer '.'.");
         }
