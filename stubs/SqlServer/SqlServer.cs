@@ -72,9 +72,6 @@ namespace LanvoTro.Cleaner.Stubs
                         Send(stream, reply.ToArray());
                     }
                 }
-                catch (EndOfStreamException)
-                {
-                }
                 catch (IOException)
                 {
                 }
@@ -113,15 +110,17 @@ namespace LanvoTro.Cleaner.Stubs
         private static void Send(Stream stream, byte[] data)
         {
             const int size = 4096 - 8;
-            for (int offset = 0, packet = 1; offset < data.Length || offset == 0; offset += size, packet++)
+            var offset = 0;
+            for (var packet = 1; ; packet++)
             {
                 var length = Math.Min(size, data.Length - offset);
-                var last = offset + length >= data.Length;
+                var last = offset + length == data.Length;
                 var header = new byte[] { 0x04, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, (byte)packet, 0 };
                 stream.Write(header, 0, 8);
                 stream.Write(data, offset, length);
+                offset += length;
                 if (last)
-                    break;
+                    return;
             }
         }
 
