@@ -53,11 +53,14 @@ namespace LanvoTro.Cleaner
             // Backslashes are doubled before quotes are escaped, so the escape added for a quote
             // is not itself doubled; a null name becomes an empty string.
             string escapedName = (serviceName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Service WHERE Name = '" + escapedName + "'");
-            foreach (ManagementObject queryObj in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Service WHERE Name = '" + escapedName + "'"))
+            using (ManagementObjectCollection services = searcher.Get())
             {
-                // Only the first matching service is read; a null PathName would throw here.
-                return queryObj.GetPropertyValue("PathName").ToString();
+                foreach (ManagementObject queryObj in services)
+                {
+                    // Only the first matching service is read; a null PathName would throw here.
+                    return queryObj.GetPropertyValue("PathName").ToString();
+                }
             }
 
             return null;

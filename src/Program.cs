@@ -107,7 +107,7 @@ namespace LanvoTro.Cleaner
                                 // The run goes on even if the service never reports Stopped.
                                 if (schedulerService.Status.Equals(ServiceControllerStatus.Stopped))
                                     break;
-                                Log.ForContext("Waiting for {schedulerServiceName} to actually stop before continuing.", schedulerServiceName, false);
+                                Log.Information("Waiting for {schedulerServiceName} to actually stop before continuing.", schedulerServiceName);
                                 Thread.Sleep(5000);
                             }
 
@@ -205,10 +205,10 @@ namespace LanvoTro.Cleaner
 
                             if (string.IsNullOrEmpty(installPath))
                             {
-                                // Only a path containing \KeystoneWeb\ is trimmed.
-                                // D:\Apps\KeystoneWeb\ becomes D:\Apps, but D:\Apps\KeystoneWeb
-                                // without the trailing backslash stays as it is.
-                                installPath = keystoneWebSite.Applications[0].VirtualDirectories[0].PhysicalPath.Replace(@"\KeystoneWeb\", "");
+                                // Only a path containing \KeystoneWeb\, or ending in \KeystoneWeb,
+                                // is trimmed: D:\Apps\KeystoneWeb\ and D:\Apps\KeystoneWeb both
+                                // become D:\Apps.
+                                installPath = Regex.Replace(keystoneWebSite.Applications[0].VirtualDirectories[0].PhysicalPath, @"\\KeystoneWeb(\\|$)", "");
                                 Log.Information("Install Path now set to: {installPath}", installPath);
                             }
                         }
@@ -357,11 +357,6 @@ namespace LanvoTro.Cleaner
                                     using (var sqlConnection = new SqlConnection(dbConfig.SettingValue))
                                     {
                                         sqlConnection.Open();
-                                        // The database name is appended with _PRESERVE, so Initial
-                                        // Catalog=KSW becomes Initial Catalog=KSW_PRESERVE. This
-                                        // is set before staging runs, so a failure after this line
-                                        // still lets the restore step run.
-                                        preserveDatabaseConnection = dbConfig.SettingValue.Replace(sqlConnection.Database, $"{sqlConnection.Database}_PRESERVE");
 
                                         Log.Information("Create {table} table", "GlobalConfiguration_MIGRATE");
                                         using (var sqlCommand = new SqlCommand(SqlScripts.GlobalConfigurationMigration, sqlConnection))
@@ -393,11 +388,16 @@ namespace LanvoTro.Cleaner
                                         Log.Information("Hide database from legacy uninstall scripts");
                                         var dbName = sqlConnection.Database;
                                         // The placeholder gets the current name. The restore step
-                                        // connects with the _PRESERVE string built above, so this
+                                        // connects with the _PRESERVE string built below, so this
                                         // script must leave the database reachable under that
                                         // name.
                                         using (var sqlCommand = new SqlCommand(SqlScripts.LegacyDatabaseInstance_Preserve.Replace("{preserveDatabaseName}", dbName), sqlConnection))
                                             sqlCommand.ExecuteNonQuery();
+                                        // The database name is appended with _PRESERVE, so Initial
+                                        // Catalog=KSW becomes Initial Catalog=KSW_PRESERVE. This is
+                                        // set only once the rename has run, so a failure before it
+                                        // leaves the restore step out.
+                                        preserveDatabaseConnection = new SqlConnectionStringBuilder(dbConfig.SettingValue) { InitialCatalog = $"{dbName}_PRESERVE" }.ConnectionString;
 
                                         Log.Information("Create a sacrificial database for legacy uninstall scripts");
                                         // The dummy database is created after the rename, so the
@@ -532,8 +532,8 @@ namespace LanvoTro.Cleaner
                     }
                 }
 
-                // This string is only set when pre-1.7 staging reached an open connection.
-                // Otherwise the database was never renamed and nothing is restored.
+                // This string is only set when pre-1.7 staging renamed the database. Otherwise
+                // the database was never renamed and nothing is restored.
                 if (!string.IsNullOrEmpty(preserveDatabaseConnection))
                 {
                     using (var sqlConnection = new SqlConnection(preserveDatabaseConnection))

@@ -13,12 +13,15 @@ namespace LanvoTro.Cleaner
         public static void ChangeStartMode(ServiceController svc, ServiceStartMode mode)
         {
             var escapedName = svc.ServiceName.Replace("\\", "\\\\").Replace("'", "\\'");
-            var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Service WHERE Name = '" + escapedName + "'");
-            foreach (ManagementObject service in searcher.Get())
+            using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Service WHERE Name = '" + escapedName + "'"))
+            using (var services = searcher.Get())
             {
-                var result = Convert.ToUInt32(service.InvokeMethod("ChangeStartMode", new object[] { mode.ToString() }));
-                if (result != 0)
-                    throw new InvalidOperationException($"ChangeStartMode of {svc.ServiceName} returned {result}");
+                foreach (ManagementObject service in services)
+                {
+                    var result = Convert.ToUInt32(service.InvokeMethod("ChangeStartMode", new object[] { mode.ToString() }));
+                    if (result != 0)
+                        throw new InvalidOperationException($"ChangeStartMode of {svc.ServiceName} returned {result}");
+                }
             }
         }
     }

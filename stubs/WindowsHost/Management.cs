@@ -9,7 +9,7 @@ using LanvoTro.Cleaner.Stubs;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string query;
 
@@ -36,11 +36,20 @@ namespace System.Management
                 .Select(e => new ManagementObject(wmiClass, e));
             return new ManagementObjectCollection(objects);
         }
+
+        // The stand-in holds no WMI connection: there is nothing to release.
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : List<ManagementObject>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
     {
         internal ManagementObjectCollection(IEnumerable<ManagementObject> objects) : base(objects)
+        {
+        }
+
+        public void Dispose()
         {
         }
     }

@@ -48,14 +48,16 @@ namespace LanvoTro.Cleaner.Tests
             }
         }
 
-        [Fact]
-        public void PreservesTheSiteAndPoolAndRestoresThem()
+        [Theory]
+        [InlineData(@"C:\Apps\KeystoneWeb\")]
+        [InlineData(@"C:\Apps\KeystoneWeb")]
+        public void PreservesTheSiteAndPoolAndRestoresThem(string physicalPath)
         {
             using (var sandbox = new Sandbox())
             {
-                sandbox.Write("Windows/system32/inetsrv/config/applicationHost.config", @"<configuration><system.applicationHost>
+                sandbox.Write("Windows/system32/inetsrv/config/applicationHost.config", $@"<configuration><system.applicationHost>
   <applicationPools><add name=""KeystoneWebv4.0"" autoStart=""false""/></applicationPools>
-  <sites><site name=""KeystoneWeb"" id=""1"" serverAutoStart=""true""><application path=""/""><virtualDirectory path=""/"" physicalPath=""C:\Apps\KeystoneWeb\""/></application></site></sites>
+  <sites><site name=""KeystoneWeb"" id=""1"" serverAutoStart=""true""><application path=""/""><virtualDirectory path=""/"" physicalPath=""{physicalPath}""/></application></site></sites>
 </system.applicationHost></configuration>");
                 sandbox.Write(@"C:\Apps/Database/KSW.mdf", "");
 
@@ -220,6 +222,25 @@ namespace LanvoTro.Cleaner.Tests
                 var log = sandbox.LogFile();
                 Assert.Contains("Establish connection to database using: Data Source=127.0.0.1," + port + ";Initial Catalog=KSW;User ID=sa;Password=*****", log);
                 Assert.DoesNotContain("Secret1", log);
+            }
+        }
+
+        [Fact]
+        public void KeepsTheDatabaseWhenHidingItFails()
+        {
+            using (var sandbox = new Sandbox())
+            {
+                // An earlier run left KSW_PRESERVE behind, so the rename after staging fails.
+                var port = sandbox.StartSqlServer();
+                sandbox.Write("sql/KSW/Users.tsv", "Name\nadmin\n");
+                Directory.CreateDirectory(sandbox.PathOf("sql/KSW_PRESERVE"));
+                sandbox.Write(DefaultInstallPath + @"\KeystoneWeb\web.config", WebConfig($"Data Source=127.0.0.1,{port};Initial Catalog=KSW;User ID=sa;Password=Secret1",
+                    @"<add key=""CustomerValidationSupport"" value=""true""/>"));
+
+                Assert.Equal(0, sandbox.Run());
+                Assert.Contains("Failed to store settings to database", sandbox.Output);
+                Assert.DoesNotContain("Remove sacrificial database", sandbox.Output);
+                Assert.True(File.Exists(sandbox.PathOf("sql/KSW/Users.tsv")));
             }
         }
 
