@@ -136,14 +136,14 @@ namespace LanvoTro.Cleaner
                         if (!string.IsNullOrEmpty(installPath))
                             continue;
                         Log.Debug("Derive install path from scheduler service");
-                        var sevicePath = Helper.GetPathOfService(schedulerServiceName);
-                        if (sevicePath != null)
+                        var servicePath = Helper.GetPathOfService(schedulerServiceName);
+                        if (servicePath != null)
                         {
                             // The greedy .+ stops at the last KeystoneWebScheduler.
                             // "D:\Apps\KeystoneWebScheduler\LanvoTro.WindowsService.exe"
                             // matches as "D:\Apps\KeystoneWebScheduler. Dropping the folder and
                             // the leading non-letters leaves D:\Apps.
-                            foreach (var match in Regex.Matches(sevicePath, @".+KeystoneWebScheduler", RegexOptions.CultureInvariant))
+                            foreach (var match in Regex.Matches(servicePath, @".+KeystoneWebScheduler", RegexOptions.CultureInvariant))
                                 installPath = Regex.Replace(match.ToString().Replace(@"\KeystoneWebScheduler", ""), @"^[^A-Za-z]+", "");
                         }
                         if (!string.IsNullOrEmpty(installPath))
