@@ -430,9 +430,8 @@ namespace LanvoTro.Cleaner
                 // Web. Each product is uninstalled on its own, and one failure does not stop the
                 // others.
                 var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Product WHERE Name LIKE '%Keystone%Web%'");
-                foreach (var o in searcher.Get().Cast<ManagementObject>())
+                foreach (var mo in searcher.Get().Cast<ManagementObject>())
                 {
-                    var mo = (ManagementObject)o;
                     var moName = "UNAVAILABLE";
                     try
                     {
