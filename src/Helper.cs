@@ -70,8 +70,8 @@ namespace LanvoTro.Cleaner
         {
             // Picking the view from the OS rather than the process lets a 32-bit process read the
             // 64-bit registry on 64-bit Windows.
-            var key = System.Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            var localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, key);
+            var registryView = System.Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
+            var localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
             // A null or empty path returns the LocalMachine root; a missing subkey returns null.
             if (!string.IsNullOrEmpty(keyPath))
                 return localKey.OpenSubKey(keyPath, writable);
